@@ -1,0 +1,11 @@
+#!/usr/bin/env bash
+# The README's build-and-test command: builds LunaQuest and its tests, lays out a fresh stand-in
+# world for them (stubs/env.sh, beside the test assembly), and runs xunit.console under Mono.
+set -e
+cd "$(dirname "$0")/.."
+dotnet build tests/LunaQuest.Tests.csproj -c Release -nologo -v q
+export LUNAQUEST_STANDIN=$(mktemp -d /tmp/lunaquest-test.XXXXXX) LUNAQUEST_APPDIR=$PWD/tests/bin
+unset DISPLAY
+export LUNAQUEST_DISPLAY=${LUNAQUEST_TEST_DISPLAY:-78}
+. stubs/env.sh
+mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/LunaQuest.Tests.dll -noshadow "$@"
