@@ -2,7 +2,8 @@
 # Windows program). Builds what is missing, lays out the state folder and the files of the
 # stand-ins on first use (standins.md), and exports the environment LunaQuest runs in:
 # LUNAQUEST_STANDIN (state folder), LocalAppData, XDG_CONFIG_HOME (%AppData%), MONO_IOMAP, PATH
-# (adb.exe and steam:/rungameid/250820) and DISPLAY (Xvfb started when there is none).
+# (adb.exe and steam:/rungameid/250820) and DISPLAY (Xvfb, openbox and a tray started when
+# there is none).
 ROOT=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
 export LUNAQUEST_STANDIN=${LUNAQUEST_STANDIN:-$HOME/.lunaquest-standin}
 S=$LUNAQUEST_STANDIN
@@ -52,5 +53,9 @@ if [ -z "$DISPLAY" ]; then
     if ! xdpyinfo >/dev/null 2>&1; then
         (Xvfb "$DISPLAY" -screen 0 1366x900x24 -nolisten tcp -noreset >/dev/null 2>&1 &)
         for i in $(seq 50); do xdpyinfo >/dev/null 2>&1 && break; sleep 0.1; done
+        # A window manager (minimise, title bars) and a notification area for the tray icon.
+        (openbox >/dev/null 2>&1 &)
+        (trayer --edge bottom --align right --widthtype request --height 28 >/dev/null 2>&1 &)
+        sleep 1
     fi
 fi
