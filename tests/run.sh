@@ -8,4 +8,6 @@ export LUNAQUEST_STANDIN=$(mktemp -d /tmp/lunaquest-test.XXXXXX) LUNAQUEST_APPDI
 unset DISPLAY
 export LUNAQUEST_DISPLAY=${LUNAQUEST_TEST_DISPLAY:-78}
 . stubs/env.sh
-mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/LunaQuest.Tests.dll -noshadow "$@"
+# SteamVR and the ALVR dashboard that the tests started do not outlive them.
+trap 'pkill -f "$LUNAQUEST_STANDIN/SteamVR/bin/vrserver"; pkill -f "$LUNAQUEST_APPDIR/ALVR/ALVR Dashboard"; true' EXIT
+mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/LunaQuest.Tests.dll -noshadow "$@"
