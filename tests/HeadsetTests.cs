@@ -17,8 +17,14 @@ public class HeadsetTests
 {
     const string App = "alvr.client.lunaquest";
 
-    // The tray icon goes with its window: left to the finalizer, it can hang the runner's exit.
-    static MainForm Open() { var f = H.Open(); f.Disposed += delegate { H.Get<NotifyIcon>(f, "tray").Dispose(); }; return f; }
+    // Tray icon and PC screen thread go with the window, as on close: a tray icon left to the
+    // finalizer can hang the runner's exit, and the thread may log into the disposed window.
+    static MainForm Open()
+    {
+        var f = H.Open();
+        f.Disposed += delegate { H.Get<NotifyIcon>(f, "tray").Dispose(); H.Get<DesktopViewer>(f, "desktopViewer").Stop(); };
+        return f;
+    }
     static string Row(MainForm f, int i) => H.Get<Label[]>(f, "values")[i].Text;
     static MoonButton Button(MainForm f, string name) => H.Get<MoonButton>(f, name);
     static ToolStripItem TrayConnect(MainForm f) => H.Get<NotifyIcon>(f, "tray").ContextMenuStrip.Items[1];
@@ -116,7 +122,10 @@ public class HeadsetTests
 
             TrayConnect(f).PerformClick();
             H.WaitLog(f, "Casque déconnecté");
-            Assert.Contains("Vidéo enregistrée", H.Log(f));
+            string video = H.Log(f).Split('\n').First(l => l.Contains("Vidéo enregistrée"));
+            video = video.Substring(video.IndexOf(" : ") + 3).TrimEnd('\r', '.');
+            Assert.True(File.Exists(video));
+            File.Delete(video);
             Assert.Equal("Filmer", record.Text);
             Assert.True(game.HasExited);
             Assert.Contains("Jeu VR fermé.", H.Log(f));
