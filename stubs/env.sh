@@ -4,6 +4,8 @@
 # LUNAQUEST_STANDIN (state folder), LocalAppData, XDG_CONFIG_HOME (%AppData%), MONO_IOMAP, PATH
 # (adb.exe and steam:/rungameid/250820) and DISPLAY (Xvfb, openbox and a tray started when
 # there is none).
+# No build server outlives the build.
+export MSBUILDDISABLENODEREUSE=1 DOTNET_CLI_USE_MSBUILD_SERVER=0 UseSharedCompilation=false
 ROOT=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
 export LUNAQUEST_STANDIN=${LUNAQUEST_STANDIN:-$HOME/.lunaquest-standin}
 S=$LUNAQUEST_STANDIN
@@ -46,16 +48,18 @@ cat > "$APPDIR/LunaQuest.exe.config" <<XML
 </configuration>
 XML
 
-export LocalAppData="$S/LocalAppData" XDG_CONFIG_HOME="$S/AppData" MONO_IOMAP=all
+export LocalAppData="$S/LocalAppData" XDG_CONFIG_HOME="$S/AppData" MONO_IOMAP=all FONTCONFIG_FILE="$ROOT/stubs/fonts.conf"
 case ":$PATH:" in *":$S/bin:"*) ;; *) export PATH="$S/bin:$PATH" ;; esac
+# Background programs keep none of the caller's descriptors (a lock held around a test run).
+nofds() { for fd in $(ls /proc/$BASHPID/fd); do [ "$fd" -gt 2 ] && eval "exec $fd>&-"; done; exec "$@" >/dev/null 2>&1; }
 if [ -z "$DISPLAY" ]; then
     export DISPLAY=:${LUNAQUEST_DISPLAY:-77}
     if ! xdpyinfo >/dev/null 2>&1; then
-        (Xvfb "$DISPLAY" -screen 0 1366x900x24 -nolisten tcp -noreset >/dev/null 2>&1 &)
+        (nofds Xvfb "$DISPLAY" -screen 0 1366x900x24 -nolisten tcp -noreset &)
         for i in $(seq 50); do xdpyinfo >/dev/null 2>&1 && break; sleep 0.1; done
         # A window manager (minimise, title bars) and a notification area for the tray icon.
-        (openbox >/dev/null 2>&1 &)
-        (trayer --edge bottom --align right --widthtype request --height 28 >/dev/null 2>&1 &)
+        (nofds openbox &)
+        (nofds trayer --edge bottom --align right --widthtype request --height 28 &)
         sleep 1
     fi
 fi
