@@ -56,7 +56,7 @@ static class H
         // As if started with --tray.
         if (tray) typeof(MainForm).GetField("startHidden", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
         // Nothing ends the process after a test: the form's own timers are stopped with it.
-        form.Disposed += delegate { foreach (string t in new[] { "timer", "statsTimer", "fxTimer", "previewTimer" }) Get<System.Windows.Forms.Timer>(form, t).Stop(); Get<NotifyIcon>(form, "tray")?.Dispose(); };
+        form.Disposed += delegate { foreach (string t in new[] { "timer", "statsTimer", "fxTimer", "previewTimer" }) Get<System.Windows.Forms.Timer>(form, t).Stop(); Get<NotifyIcon>(form, "tray")?.Dispose(); Get<DesktopViewer>(form, "desktopViewer").Stop(); };
         form.Show();
         Pump(300);
         return form;
