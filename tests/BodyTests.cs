@@ -18,7 +18,6 @@ public class BodyTests
     const string A = "C0FFEE000001 LHB-1A2B3C4D ", B = "C0FFEE000002 LHB-5E6F7A8B ", Old = "C0FFEE000003 LHB-00C0FFEE 00 nopower";
 
     // The viewer thread ends with the window, as when it is closed.
-    static MainForm Open() { var f = H.Open(); f.Disposed += delegate { H.Get<DesktopViewer>(f, "desktopViewer").Stop(); }; return f; }
     static void Body(MainForm f) => H.Click(H.Get<NavButton[]>(f, "nav")[2]);
     static string Text(MainForm f, string label) => H.Get<Label>(f, label).Text;
     static List<Control> Page(MainForm f) => H.Get<List<Control>[]>(f, "pages")[3];
@@ -48,7 +47,7 @@ public class BodyTests
     public void Job21_ModeFollowsSessionAndActivateRestartsSteamVr()
     {
         H.Reset(); Tracking(false); WriteBody("fbt", false);
-        using (var f = Open())
+        using (var f = H.Open())
         {
             Body(f);
             var seg = H.Get<Segmented>(f, "segBodyMode");
@@ -77,7 +76,7 @@ public class BodyTests
     {
         H.Reset();
         string dll = Path.Combine(H.Alvr, "bin", "win64", "driver_alvr_server.dll"), real = File.ReadAllText(dll);
-        using (var f = Open())
+        using (var f = H.Open())
         {
             var seg = H.Get<Segmented>(f, "segBodyMode");
             WriteBody("mix"); Tracking(false); Body(f);
@@ -108,7 +107,7 @@ public class BodyTests
     public void ActivateComparesTrackingModeAndJoints()
     {
         H.Reset(); Tracking(true);
-        using (var f = Open())
+        using (var f = H.Open())
         {
             Body(f);
             var save = H.Get<MoonButton>(f, "btnBodySave");
@@ -130,7 +129,7 @@ public class BodyTests
     public void Job22_OffsetsSaveAtOnceInMetresAndReset()
     {
         H.Reset();
-        using (var f = Open())
+        using (var f = H.Open())
         {
             Body(f);
             H.Get<ComboBox>(f, "cmbOffsetJoint").SelectedIndex = 6;
@@ -153,7 +152,7 @@ public class BodyTests
         var b = new BodyConfig();
         b.Offsets["waist"] = new[] { 0.7, -0.8, 0.035, 200, -190, 45 };
         b.Save();
-        using (var f = Open())
+        using (var f = H.Open())
         {
             Body(f);
             H.Get<ComboBox>(f, "cmbOffsetJoint").SelectedIndex = 1;
@@ -168,7 +167,7 @@ public class BodyTests
         H.Reset();
         File.WriteAllText(H.VrSettings, "{\"steamvr\":{},\"trackers\":{\"/devices/htc/vive_trackerLHR-1A2B3C4D\":\"TrackerRole_Waist\"," +
             "\"/devices/htc/vive_trackerLHR-5E6F7A8B\":\"TrackerRole_LeftFoot\",\"/devices/htc/vive_trackerLHR-00000000\":\"TrackerRole_None\"}}");
-        using (var f = Open())
+        using (var f = H.Open())
         {
             Body(f);
             string list = Text(f, "lblRealTrackers");
@@ -204,7 +203,7 @@ public class BodyTests
         H.Reset();
         string file = Path.Combine(H.State, "vr", "devices.json");
         File.WriteAllText(file, Devices.Replace("'", "\"").Replace("X", "0"));
-        using (var f = Open())
+        using (var f = H.Open())
         {
             var viewer = H.Get<DesktopViewer>(f, "desktopViewer");
             var preview = H.Get<TrackerPreview>(f, "trackerPreview");
@@ -236,7 +235,7 @@ public class BodyTests
         H.Reset();
         File.WriteAllText(Stations, A + "01 power\n" + B + "01 power\n" + Old + "\n");
         H.Plugged(); H.MakeSession();
-        using (var f = Open())
+        using (var f = H.Open())
         {
             Body(f);
             H.Click(H.Get<MoonButton>(f, "btnBaseOff"));
