@@ -36,12 +36,6 @@ namespace LunaQuest
             base.OnTextChanged(e);
         }
 
-        protected override void OnEnabledChanged(EventArgs e)
-        {
-            Invalidate();
-            base.OnEnabledChanged(e);
-        }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
