@@ -17,14 +17,6 @@ public class HeadsetTests
 {
     const string App = "alvr.client.lunaquest";
 
-    // Tray icon and PC screen thread go with the window, as on close: a tray icon left to the
-    // finalizer can hang the runner's exit, and the thread may log into the disposed window.
-    static MainForm Open()
-    {
-        var f = H.Open();
-        f.Disposed += delegate { H.Get<NotifyIcon>(f, "tray").Dispose(); H.Get<DesktopViewer>(f, "desktopViewer").Stop(); };
-        return f;
-    }
     static string Row(MainForm f, int i) => H.Get<Label[]>(f, "values")[i].Text;
     static MoonButton Button(MainForm f, string name) => H.Get<MoonButton>(f, name);
     static ToolStripItem TrayConnect(MainForm f) => H.Get<NotifyIcon>(f, "tray").ContextMenuStrip.Items[1];
@@ -40,7 +32,7 @@ public class HeadsetTests
     public void StatusRowsAndBatteryFollowTheHeadset()
     {
         H.Reset();
-        using (var f = Open())
+        using (var f = H.Open())
         {
             H.Until(() => Row(f, 1) == "Non branché" && Row(f, 5) == "Fermé");
             Assert.Equal("Prêt", Row(f, 0));
@@ -74,7 +66,7 @@ public class HeadsetTests
         H.Reset("Intro=false\nTutorialSeen=true\nAutoConnect=true\nKeepAwake=true\nDesktopViewer=false");
         H.MakeSession();
         File.WriteAllText(H.VrSettings, "{\"steamvr\":{},\"driver_alvr_server\":{\"blocked_by_safe_mode\":true}}");
-        using (var f = Open())
+        using (var f = H.Open())
         {
             H.Plugged();
             H.Adb("standin speed " + H.Serial + " 35");
@@ -109,7 +101,7 @@ public class HeadsetTests
         H.Reset();
         H.MakeSession();
         H.Plugged();
-        using (var f = Open())
+        using (var f = H.Open())
         {
             H.Until(() => Row(f, 2) == "Installé");
             H.Click(Button(f, "btnConnect"));
@@ -150,7 +142,7 @@ public class HeadsetTests
     {
         H.Reset();
         H.Plugged(app: false);
-        using (var f = Open())
+        using (var f = H.Open())
         {
             H.Until(() => Row(f, 2).StartsWith("Non installé"));
             H.Click(Button(f, "btnApk"));
@@ -183,7 +175,7 @@ public class HeadsetTests
         File.WriteAllText(Path.Combine(bad, "ALVR Dashboard.exe"), "");
         File.WriteAllText(Path.Combine(good, "ALVR Dashboard.exe"), "");
         File.Copy(Path.Combine(H.Alvr, "driver.vrdrivermanifest"), Path.Combine(good, "driver.vrdrivermanifest"), true);
-        using (var f = Open())
+        using (var f = H.Open())
         {
             H.Answer(DialogResult.OK, Path.Combine(bad, "ALVR Dashboard.exe"));
             H.Click(Button(f, "btnFolder"));
@@ -205,7 +197,7 @@ public class HeadsetTests
         Process.Start("steam://rungameid/250820");
         H.Until(() => H.Running("vrserver"));
         int before = Process.GetProcessesByName("vrserver")[0].Id;
-        using (var f = Open())
+        using (var f = H.Open())
         {
             H.Until(() => Row(f, 2) == "Installé" && Row(f, 5) == "Lancé");
             H.Click(Button(f, "btnRestartVr"));
@@ -223,7 +215,7 @@ public class HeadsetTests
         H.MakeSession();
         H.Plugged();
         string power = Path.Combine(H.State, "headset", H.Serial, "power");
-        var f = Open();
+        var f = H.Open();
         H.Until(() => Row(f, 2) == "Installé");
         var awake = H.Get<ToggleSwitch>(f, "tglAwake");
         awake.Checked = true;
@@ -256,7 +248,7 @@ public class HeadsetTests
     public void SnapshotReadsDevicesAndBatteryAsAdbPrintsThem()
     {
         H.Reset();
-        using (var f = Open())
+        using (var f = H.Open())
         {
             Func<Snapshot> take = () => (Snapshot)H.Call(f, "TakeSnapshot");
             H.Adb("standin plug B0");
