@@ -22,9 +22,11 @@ public class HeadsetPanelTests
     static Bitmap Png(string key) => new Bitmap(new MemoryStream(File.ReadAllBytes(Ov(key) + ".png")));
 
     /// <summary>Devices, SteamVR started, the window open, and the viewer's session open.</summary>
+    static void Devices(params string[] devices) => File.WriteAllText(Path.Combine(H.State, "vr", "devices.json"), "[" + string.Join(",", devices) + "]");
+
     static MainForm Session(params string[] devices)
     {
-        File.WriteAllText(Path.Combine(H.State, "vr", "devices.json"), "[" + string.Join(",", devices) + "]");
+        Devices(devices);
         Process.Start(new ProcessStartInfo(Path.Combine(H.State, "bin", "steam:", "rungameid", "250820")) { UseShellExecute = false }).WaitForExit();
         var f = H.Open();
         H.Until(() => DesktopViewer.Devices != null, 40000, "session");
@@ -92,13 +94,12 @@ public class HeadsetPanelTests
     {
         H.Reset();
         H.Plugged(); H.MakeSession();
-        File.WriteAllText(H.Vrpath, File.ReadAllText(H.Vrpath).Replace("\"external_drivers\":[]", "\"external_drivers\":[\"" + H.Alvr + "\"]"));
-        H.Adb("-s " + H.Serial + " forward tcp:9943 tcp:9943");
-        H.Adb("-s " + H.Serial + " shell monkey -p alvr.client.lunaquest -c android.intent.category.LAUNCHER 1");
-        var f = Session(Hmd, Left);
+        Devices(Hmd, Left);
+        var f = H.Open();
         try
         {
-            H.Until(() => AlvrLink.Latest != null, 20000, "stats");
+            H.Click(H.Get<Control>(f, "btnConnect"));
+            H.Until(() => DesktopViewer.Devices != null && AlvrLink.Latest != null, 40000, "stats");
             H.Event("sticks down");
             H.Until(() => Txt("lunaquest.perf").Contains("shown=true"), 5000, "hud");
             H.Until(() => { using (var png = Png("lunaquest.perf")) using (var want = (Bitmap)Render("RenderPerf", AlvrLink.Latest)) return Same(png, want) == 1; }, 5000, "figures");
