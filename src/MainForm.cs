@@ -1142,8 +1142,8 @@ namespace LunaQuest
             string path = AlvrInstall.SessionPath(config.AlvrFolder);
             string name = BodyModeNames[Array.IndexOf(BodyModes, mode)];
             // The session is written on a pool thread after the runtime is stopped. The second
-            // delegate runs on the UI thread once the action ends, and records the new saved
-            // values and labels.
+            // delegate runs on the UI thread once the action ends without an exception, and records
+            // the new saved values and labels.
             RunBusy(delegate
             {
                 if (vrRunning || dashRunning) { StopSteamVr(); Log("SteamVR fermé pour changer de mode de suivi du corps."); }
@@ -1812,8 +1812,8 @@ namespace LunaQuest
             busy = true;
             SetButtonsEnabled(false);
             // Exceptions from the action are logged, not rethrown. The UI continuation always
-            // clears busy, re-enables the buttons, runs thenOnUi and polls at once, so the rows
-            // show the outcome.
+            // clears busy, re-enables the buttons and polls at once, so the rows show the outcome;
+            // thenOnUi runs only when the action ended without an exception.
             Task.Run(action).ContinueWith(t =>
             {
                 if (t.Exception != null) Log("Erreur : " + t.Exception.GetBaseException().Message);
@@ -1821,7 +1821,7 @@ namespace LunaQuest
                 {
                     busy = false;
                     SetButtonsEnabled(true);
-                    if (thenOnUi != null) thenOnUi();
+                    if (thenOnUi != null && t.Exception == null) thenOnUi();
                     Poll();
                 }));
             });

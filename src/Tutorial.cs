@@ -209,11 +209,12 @@ internal class IntroOverlay : Control {
     }
 
     private static Bitmap RenderCover(Size size) {
-        // Max(1, ...) keeps the Bitmap constructor valid when the client area has zero size.
+        // Max(1, ...) keeps the Bitmap constructor and the background brush valid when the client
+        // area has zero size.
         Bitmap bmp = new Bitmap(Math.Max(1, size.Width), Math.Max(1, size.Height));
         using (Graphics g = Graphics.FromImage(bmp)) {
             Theme.Smooth(g);
-            Rectangle rect = new Rectangle(Point.Empty, size);
+            Rectangle rect = new Rectangle(Point.Empty, bmp.Size);
             using (LinearGradientBrush bg = new LinearGradientBrush(rect, Theme.NightTop, Theme.NightBottom, 80f))
                 g.FillRectangle(bg, rect);
             Theme.Glow(g, new RectangleF(-200, size.Height - 380, 700, 560), Theme.Alpha(Theme.Maple, 40));

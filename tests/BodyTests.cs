@@ -121,7 +121,16 @@ public class BodyTests
             Assert.Equal("Déjà actif.", Text(f, "lblBodyStatus"));
             H.Get<Segmented>(f, "segBodyMode").SelectedIndex = 1;
             H.Click(save);
-            H.Until(() => !AlvrSession.Load(H.Session).BodyTracking);
+            H.Until(() => Text(f, "lblBodyStatus") == "Activé au prochain lancement de SteamVR.");
+            Assert.False(AlvrSession.Load(H.Session).BodyTracking);
+            // An unreadable session is only logged: no success is shown and the active mode stays.
+            File.WriteAllText(H.Session, "");
+            H.Get<Segmented>(f, "segBodyMode").SelectedIndex = 0;
+            H.Click(save);
+            H.WaitLog(f, "Erreur");
+            H.Until(() => !H.Get<bool>(f, "busy"));
+            Assert.StartsWith("Clique sur", Text(f, "lblBodyStatus"));
+            Assert.Equal("Mode actif : FBT", Text(f, "lblBodyModeActive"));
         }
     }
 
