@@ -1,5 +1,5 @@
 /*
- * Jobs 12, 14 and 17 to 20: recording, perf line, ALVR settings page, presets, ALVR dashboard;
+ * Recording, perf line, ALVR settings page, presets, ALVR dashboard;
  * then the session, SteamVR and web API rules they rest on.
  */
 using System;

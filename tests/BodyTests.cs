@@ -1,5 +1,5 @@
 /*
- * Jobs 21 to 25: body mode, tracker offsets, real tracker roles, live preview and base stations.
+ * Body mode, tracker offsets, real tracker roles, live preview and base stations.
  */
 using System;
 using System.Collections.Generic;
@@ -17,7 +17,6 @@ public class BodyTests
     static string Stations => Path.Combine(H.State, "bluetooth", "stations");
     const string A = "C0FFEE000001 LHB-1A2B3C4D ", B = "C0FFEE000002 LHB-5E6F7A8B ", Old = "C0FFEE000003 LHB-00C0FFEE 00 nopower";
 
-    // The viewer thread ends with the window, as when it is closed.
     static void Body(MainForm f) => H.Click(H.Get<NavButton[]>(f, "nav")[2]);
     static string Text(MainForm f, string label) => H.Get<Label>(f, label).Text;
     static List<Control> Page(MainForm f) => H.Get<List<Control>[]>(f, "pages")[3];
@@ -44,7 +43,7 @@ public class BodyTests
     static string[] Powers() => File.ReadAllLines(Stations).Select(l => l.Split(' ')[2]).ToArray();
 
     [Fact]
-    public void Job21_ModeFollowsSessionAndActivateRestartsSteamVr()
+    public void ModeFollowsSessionAndActivateRestartsSteamVr()
     {
         H.Reset(); Tracking(false); WriteBody("fbt", false);
         using (var f = H.Open())
@@ -135,7 +134,7 @@ public class BodyTests
     }
 
     [Fact]
-    public void Job22_OffsetsSaveAtOnceInMetresAndReset()
+    public void OffsetsSaveAtOnceInMetresAndReset()
     {
         H.Reset();
         using (var f = H.Open())
@@ -171,7 +170,7 @@ public class BodyTests
     }
 
     [Fact]
-    public void Job23_RealTrackerRolesOrHint()
+    public void RealTrackerRolesOrHint()
     {
         H.Reset();
         File.WriteAllText(H.VrSettings, "{\"steamvr\":{},\"trackers\":{\"/devices/htc/vive_trackerLHR-1A2B3C4D\":\"TrackerRole_Waist\"," +
@@ -207,7 +206,7 @@ public class BodyTests
     }
 
     [Fact]
-    public void Job24_PreviewDrawsDevicesLiveOnlyOnBodyPage()
+    public void PreviewDrawsDevicesLiveOnlyOnBodyPage()
     {
         H.Reset();
         string file = Path.Combine(H.State, "vr", "devices.json");
@@ -239,7 +238,7 @@ public class BodyTests
     }
 
     [Fact]
-    public void Job25_BaseButtonsAndAutoOnConnectAndDisconnect()
+    public void BaseButtonsAndAutoOnConnectAndDisconnect()
     {
         H.Reset();
         File.WriteAllText(Stations, A + "01 power\n" + B + "01 power\n" + Old + "\n");

@@ -136,7 +136,7 @@ static class H
 
     public static string Headset(string file) { string p = Path.Combine(State, "headset", Serial, file); return File.Exists(p) ? File.ReadAllText(p).Trim() : ""; }
 
-    /// <summary>A ready headset with the bundled app, and the ALVR session the dashboard makes.</summary>
+    /// <summary>A ready headset, with the bundled app unless app is false.</summary>
     public static void Plugged(bool app = true)
     {
         Adb("standin plug " + Serial);

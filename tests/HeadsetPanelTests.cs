@@ -1,5 +1,5 @@
 /*
- * Jobs 26 to 28: the PC screen panel, the perf HUD and the battery alerts in the headset, and the
+ * The PC screen panel, the perf HUD and the battery alerts in the headset, and the
  * rules they rest on (double press and flick windows, toggle debounce, pointer mapping, re-arming).
  */
 using System;
@@ -21,9 +21,9 @@ public class HeadsetPanelTests
     static string Txt(string key) { try { return File.ReadAllText(Ov(key) + ".txt"); } catch (IOException) { return ""; } }
     static Bitmap Png(string key) => new Bitmap(new MemoryStream(File.ReadAllBytes(Ov(key) + ".png")));
 
-    /// <summary>Devices, SteamVR started, the window open, and the viewer's session open.</summary>
     static void Devices(params string[] devices) => File.WriteAllText(Path.Combine(H.State, "vr", "devices.json"), "[" + string.Join(",", devices) + "]");
 
+    /// <summary>Devices, SteamVR started, the window open, and the viewer's session open.</summary>
     static MainForm Session(params string[] devices)
     {
         Devices(devices);

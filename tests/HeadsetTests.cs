@@ -1,5 +1,5 @@
 /*
- * Jobs 6 to 11 and 13: the headset over USB with the adb stand-in (status rows, connect,
+ * The headset over USB with the adb stand-in (status rows, connect,
  * disconnect, headset app install, ALVR folder, SteamVR restart, options), and the rules they
  * rest on: how a poll reads adb's devices and battery, and which headset app is preferred.
  */

@@ -1,5 +1,5 @@
 /*
- * Jobs 1 to 5: start (intro, tour, tray start), sidebar, preferences, guide page and tray.
+ * Start (intro, tour, tray start), sidebar, preferences, guide page and tray.
  */
 using System;
 using System.IO;
