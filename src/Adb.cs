@@ -69,12 +69,12 @@ namespace LunaQuest
                     outDone.WaitOne(2000);
                     errDone.WaitOne(TimeSpan.FromTicks(Math.Max(0, (until - DateTime.UtcNow).Ticks)));
                 }
-                string o, e2;
-                lock (output) o = output.ToString();
-                lock (errors) e2 = errors.ToString();
-                string all = (o + e2).Trim();
+                string stdout, stderr;
+                lock (output) stdout = output.ToString();
+                lock (errors) stderr = errors.ToString();
+                string all = (stdout + stderr).Trim();
                 if (!exited) all = (all + "\nADB ne répond pas (délai dépassé).").Trim();
-                return new CmdResult { Ok = exited && p.ExitCode == 0, Out = o, All = all };
+                return new CmdResult { Ok = exited && p.ExitCode == 0, Out = stdout, All = all };
             }
         }
     }

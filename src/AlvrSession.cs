@@ -296,11 +296,11 @@ namespace LunaQuest
                 double eye = w;
                 if (Foveation && w > 0)
                 {
-                    double c = Num("video.foveated_encoding.content.center_size_x", 0.45);
-                    double e = Num("video.foveated_encoding.content.edge_ratio_x", 4.0);
-                    double edge = w - c * w;
-                    double centerArea = 1 - Math.Ceiling(edge / (2 * e)) * 2 * e / w;
-                    double scale = centerArea + (1 - centerArea) / e;
+                    double centerSize = Num("video.foveated_encoding.content.center_size_x", 0.45);
+                    double edgeRatio = Num("video.foveated_encoding.content.edge_ratio_x", 4.0);
+                    double edge = w - centerSize * w;
+                    double centerArea = 1 - Math.Ceiling(edge / (2 * edgeRatio)) * 2 * edgeRatio / w;
+                    double scale = centerArea + (1 - centerArea) / edgeRatio;
                     eye = Math.Ceiling(scale * w / 32) * 32;
                 }
                 return (int)(2 * eye);

@@ -970,14 +970,14 @@ namespace LunaQuest
         {
             string mode = SelectedBodyMode;
             lblBodyModeText.Text = BodyModeTexts[segBodyMode.SelectedIndex];
-            bool adv = mode == "fbe";
+            bool estimated = mode == "fbe";
             bool real = mode == "fbt";
-            foreach (var t in tglJoints) t.Visible = adv;
+            foreach (var t in tglJoints) t.Visible = estimated;
             lblRealTrackers.Visible = real;
             if (userChange)
             {
                 loadingBody = true;
-                if (adv) SetJoints(BodyConfig.Joints); // Tout le corps : FBE couvre toutes les articulations
+                if (estimated) SetJoints(BodyConfig.Joints); // Tout le corps : FBE couvre toutes les articulations
                 loadingBody = false;
                 MarkBodyDirty();
             }
@@ -1084,13 +1084,13 @@ namespace LunaQuest
         {
             if (cmbOffsetJoint.SelectedIndex < 0) return;
             var o = body.Offsets[BodyConfig.Joints[cmbOffsetJoint.SelectedIndex]];
-            bool was = loadingBody; loadingBody = true;
+            bool wasLoading = loadingBody; loadingBody = true;
             for (int i = 0; i < 6; i++)
             {
                 decimal v = (decimal)(i < 3 ? o[i] * 100 : o[i]);
                 numOffsets[i].Value = Math.Max(numOffsets[i].Minimum, Math.Min(numOffsets[i].Maximum, v));
             }
-            loadingBody = was;
+            loadingBody = wasLoading;
         }
 
         /// <summary>
@@ -1288,10 +1288,10 @@ namespace LunaQuest
                 if (pct >= 25 || d.Charging) { lowBatteryWarned.Remove(serial); continue; }
                 if (pct > 15 || lowBatteryWarned.Contains(serial)) continue;
                 lowBatteryWarned.Add(serial);
-                string w = Lang.T(d.Label) + " : batterie faible (" + pct + "\u00A0%).";
+                string warning = Lang.T(d.Label) + " : batterie faible (" + pct + "\u00A0%).";
                 // The same warning goes to the log, the tray balloon and the in-headset desktop
                 // view.
-                Log(w); Notify(w); desktopViewer.Flash(w);
+                Log(warning); Notify(warning); desktopViewer.Flash(warning);
             }
         }
 
@@ -1310,11 +1310,11 @@ namespace LunaQuest
                 req.UserAgent = "LunaQuest";
                 req.Accept = "application/vnd.github+json";
                 req.Timeout = 10000;
-                string body;
+                string responseText;
                 using (var resp = req.GetResponse())
                 using (var reader = new StreamReader(resp.GetResponseStream()))
-                    body = reader.ReadToEnd();
-                var json = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(body) as Dictionary<string, object>;
+                    responseText = reader.ReadToEnd();
+                var json = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(responseText) as Dictionary<string, object>;
                 string tag = json != null && json.TryGetValue("tag_name", out object t) ? t as string : null;
                 string url = json != null && json.TryGetValue("html_url", out object u) ? u as string : null;
                 Version latest;
@@ -1330,8 +1330,7 @@ namespace LunaQuest
                 // with the default handler.
                 BeginInvoke(new Action(delegate
                 {
-                    string s = "Nouvelle version " + latest + " disponible ›";
-                    lblUpdate.Text = Lang.T(s);
+                    lblUpdate.Text = Lang.T("Nouvelle version " + latest + " disponible ›");
                     lblUpdate.Visible = true;
                     lblUpdate.Click += delegate { try { Process.Start(url); } catch { } };
                     Log("LunaQuest " + latest + " est disponible : clique en haut à droite pour la télécharger.");
@@ -1540,7 +1539,7 @@ namespace LunaQuest
             bool star = fx.NextDouble() < 0.15;
             return new FallingLeaf
             {
-                X = 80 + (float)fx.NextDouble() * (ClientSize.Width - SidebarWidth),
+                X = SidebarWidth + (float)fx.NextDouble() * (ClientSize.Width - SidebarWidth),
                 Y = top ? -30f : (float)fx.NextDouble() * ClientSize.Height,
                 Size = 7 + (float)fx.NextDouble() * 10,
                 Angle = (float)fx.NextDouble() * 360,
@@ -1668,11 +1667,11 @@ namespace LunaQuest
             g.RotateTransform(scopeShown);
 
             // tube pointé vers le curseur
-            var handle = new RectangleF(-12, -5, 30, 10);
-            using (var body = new LinearGradientBrush(handle, Color.FromArgb(90, 130, 255), Color.FromArgb(20, 40, 140), 90f))
-                g.FillRectangle(body, handle);
+            var tube = new RectangleF(-12, -5, 30, 10);
+            using (var body = new LinearGradientBrush(tube, Color.FromArgb(90, 130, 255), Color.FromArgb(20, 40, 140), 90f))
+                g.FillRectangle(body, tube);
             using (var rim = new Pen(Color.FromArgb(140, Theme.ElectricSoft), 1))
-                g.DrawRectangle(rim, handle.X, handle.Y, handle.Width, handle.Height);
+                g.DrawRectangle(rim, tube.X, tube.Y, tube.Width, tube.Height);
             using (var knob = new SolidBrush(Theme.Maple)) g.FillRectangle(knob, 16, -6.5f, 5, 13);
             using (var back = new SolidBrush(Theme.MoonLight)) g.FillRectangle(back, 21, -5, 1.5f, 10);
             using (var grip = new SolidBrush(Theme.Soft)) g.FillRectangle(grip, -18, -2.5f, 6, 5);

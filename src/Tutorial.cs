@@ -141,8 +141,8 @@ internal class IntroOverlay : Control {
                 if (t >= SlashEnd) tail = Along(0); // le trait reste déployé en s'évanouissant
                 // The fade multiplier is 1 while the blade cuts, then falls to 0 over the 0.2 s
                 // before FlashEnd.
-                float veil = t < SlashEnd ? 1f : (float)(1 - (t - SlashEnd) / (FlashEnd - SlashEnd));
-                DrawBlade(g, tail, head, blade, veil);
+                float fade = t < SlashEnd ? 1f : (float)(1 - (t - SlashEnd) / (FlashEnd - SlashEnd));
+                DrawBlade(g, tail, head, blade, fade);
             }
             foreach (Spark s in sparks) {
                 using (SolidBrush b = new SolidBrush(Color.FromArgb((int)(255 * Math.Max(0, s.Life)), Color.White)))
@@ -163,9 +163,9 @@ internal class IntroOverlay : Control {
         // diagonal. For W=1000, H=750 the diagonal is 1250 and the normal (0.6, -0.8), so the
         // final offset is 937.5 and the upper half ends shifted by (+562.5, -750).
         double sep = Ease((t - FlashEnd) / (SplitEnd - FlashEnd));
-        float travel = (float)(Math.Sqrt(W * W + H * H));
-        float nx = H / travel, ny = -W / travel;
-        float off = (float)(sep * travel * 0.75);
+        float diagonal = (float)(Math.Sqrt(W * W + H * H));
+        float nx = H / diagonal, ny = -W / diagonal;
+        float off = (float)(sep * diagonal * 0.75);
         // The two triangles lie on either side of the diagonal and share it as an edge.
         PointF[] upper = { new PointF(0, 0), new PointF(W, 0), new PointF(W, H) };
         PointF[] lower = { new PointF(0, 0), new PointF(0, H), new PointF(W, H) };
@@ -470,11 +470,11 @@ internal class TutorialOverlay : Control {
         using (SolidBrush b = new SolidBrush(Theme.OnAccent)) g.DrawString(next.ToUpperInvariant(), Theme.Button, b, nextButton, fmt);
 
         // la progression de la carte
-        float left = (float)Math.Min(1.0, stepClock.Elapsed.TotalSeconds / StepSeconds);
+        float progress = (float)Math.Min(1.0, stepClock.Elapsed.TotalSeconds / StepSeconds);
         // The bar fills its 396 px track in proportion to the time elapsed toward the 6.5 s
         // auto-advance.
         using (SolidBrush track = new SolidBrush(Theme.Alpha(Theme.Electric, 60))) g.FillRectangle(track, x + 12, y + h - 6, 396, 3);
-        using (SolidBrush b = new SolidBrush(Theme.Maple)) g.FillRectangle(b, x + 12, y + h - 6, 396 * left, 3);
+        using (SolidBrush b = new SolidBrush(Theme.Maple)) g.FillRectangle(b, x + 12, y + h - 6, 396 * progress, 3);
     }
 
     protected override void Dispose(bool disposing) {
