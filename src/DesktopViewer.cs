@@ -164,8 +164,8 @@ namespace LunaQuest
         /// <summary>
         /// Last seen click state of each stick, kept to detect a fresh press between passes.
         /// </summary>
-        bool leftDown;
-        bool rightDown;
+        bool leftStickDown;
+        bool rightStickDown;
         DateTime lastCombo = DateTime.MinValue;
 
         public DesktopViewer(string appDir, Action<string> log)
@@ -440,13 +440,12 @@ namespace LunaQuest
                 PollSticks();
                 UpdateHud();
 
-                var ovl = OpenVR.Overlay;
                 // Overlay mouse events are drained only for views that are shown.
                 if (visible)
                     PumpMouse(overlay, ref ev, evSize);
                 // Dashboard visibility is asked from OpenVR, since the user opens the dashboard
                 // outside this code.
-                bool dashVisible = dashboard != 0 && ovl.IsOverlayVisible(dashboard);
+                bool dashVisible = dashboard != 0 && OpenVR.Overlay.IsOverlayVisible(dashboard);
                 if (dashVisible)
                     PumpMouse(dashboard, ref ev, evSize);
 
@@ -515,9 +514,9 @@ namespace LunaQuest
             bool right = OpenVR.Input.GetDigitalActionData(actRightStick, ref data, dataSize, 0) == EVRInputError.None && data.bState;
             // True only on a rising edge of either stick, so holding both does not repeat the
             // toggle.
-            bool pressed = (left && !leftDown) || (right && !rightDown);
-            leftDown = left;
-            rightDown = right;
+            bool pressed = (left && !leftStickDown) || (right && !rightStickDown);
+            leftStickDown = left;
+            rightStickDown = right;
             // E.g. left held and right just clicked: both are down and right is a fresh press, so
             // the HUD toggles; another trigger within 600 ms is ignored.
             if (left && right && pressed && (DateTime.UtcNow - lastCombo).TotalMilliseconds > 600)
@@ -658,10 +657,8 @@ namespace LunaQuest
 
         static Bitmap RenderAlert(string text)
         {
-            Graphics g;
-            // HudPanel hands back its Graphics through panel, which the using below then disposes.
-            var bmp = HudPanel(720, 150, Theme.Maple, out var panel);
-            g = panel;
+            // HudPanel hands back its Graphics through g, which the using below then disposes.
+            var bmp = HudPanel(720, 150, Theme.Maple, out var g);
             using (g)
             using (var title = new Font(HudFont, 24, FontStyle.Bold, GraphicsUnit.Pixel))
             using (var font = new Font(HudFont, 28, FontStyle.Bold, GraphicsUnit.Pixel))
@@ -855,8 +852,7 @@ namespace LunaQuest
         {
             var poses = new TrackedDevicePose_t[OpenVR.k_unMaxTrackedDeviceCount];
             OpenVR.System.GetDeviceToAbsoluteTrackingPose(ETrackingUniverseOrigin.TrackingUniverseStanding, 0, poses);
-            // Index 0 is the headset's device index in OpenVR.
-            var m = poses[0].mDeviceToAbsoluteTracking;
+            var m = poses[OpenVR.k_unTrackedDeviceIndex_Hmd].mDeviceToAbsoluteTracking;
 
             // Cap du casque projeté à plat.
             float fx = -m.m2, fz = -m.m10;

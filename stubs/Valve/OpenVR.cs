@@ -105,7 +105,7 @@ namespace Valve.VR
 
         public static bool IsHmdPresent()
         {
-            var hmd = VrWorld.At(0, true);
+            var hmd = VrWorld.At(k_unTrackedDeviceIndex_Hmd, true);
             return hmd != null && hmd.Connected;
         }
     }
